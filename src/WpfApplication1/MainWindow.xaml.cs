@@ -32,11 +32,20 @@ namespace WpfApplication1
             if (_IsRun)
                 return;
 
-            int port = Convert.ToInt32(txtPort.Text.Trim());
+            int port;
+            try
+            {
+                port = Convert.ToInt32(txtPort.Text.Trim());
 
-            _TcpListener = new TcpListener(new IPEndPoint(IPAddress.Any, port));
+                _TcpListener = new TcpListener(new IPEndPoint(IPAddress.Any, port));
 
-            _TcpListener.Start();
+                _TcpListener.Start();
+            }
+            catch (Exception ex)
+            {
+                Print(ex.Message);
+                return;
+            }
             _IsRun = true;
             Print("Listener (" + port + ") was started");
             Task _task = new Task(() =>
@@ -58,6 +67,11 @@ namespace WpfApplication1
                         string ascii = System.Text.Encoding.ASCII.GetString(nbytes, 0, nbytes.Length).Trim('\0');
                         Print("HEX:" + hex + " ASCII:" + ascii);
                         Analysis(nbytes);
+                    }
+                    else if (_TcpListener.Pending() || (_TcpClient.Client.Poll(0, SelectMode.SelectRead) && _TcpClient.Available == 0))
+                    {
+                        _TcpClient.Close();
+                        _TcpClient = null;
                     }
 
                 }
