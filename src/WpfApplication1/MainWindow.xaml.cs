@@ -60,8 +60,7 @@ namespace WpfApplication1
                     }
                     if (_TcpClient.Connected && _NetStream.DataAvailable)
                     {
-                        byte[] nbytes = null;
-                        nbytes = new byte[_TcpClient.Available];
+                        byte[] nbytes = new byte[_TcpClient.Available];
                         _NetStream.Read(nbytes, 0, nbytes.Length);
                         string hex = BitConverter.ToString(nbytes, 0, nbytes.Length).Replace("-", "");
                         string ascii = System.Text.Encoding.ASCII.GetString(nbytes, 0, nbytes.Length).Trim('\0');
